@@ -1,0 +1,388 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Security.Authentication;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace WelvaNix.Cekirdek
+{
+    /// <summary>
+    /// Çekirdek: POS programlarını yerel adreste dinler (http://127.0.0.1:port/), paneli her 10 sn'de bir
+    /// yoklar ve bekleyenleri panele taşır. Tepsi yalnız <see cref="Durum"/>'u okur.
+    /// </summary>
+    public sealed class WelvaNixCekirdegi : IDisposable
+    {
+        public const int VarsayilanPort = 8642;
+        public const string VarsayilanPanel = "https://welvanix.net";
+        public const string PanelDegiskeni = "WELVANIX_PANEL";
+        /// <summary>Panele jetonuyla gidilen POS programları, öncelik sırasıyla.</summary>
+        public static readonly string[] Programlar = { "SiparisMatik", "CTR" };
+        private static readonly TimeSpan TurAraligi = TimeSpan.FromSeconds(10);
+
+        private readonly CekirdekAyarlari a;
+        private readonly HttpClient http;
+        private readonly string panel;
+        private readonly string ezikPanel;
+        private readonly object kilit = new object();
+        private readonly HashSet<string> reddedilenJetonlar = new HashSet<string>();
+        private readonly CancellationTokenSource iptal = new CancellationTokenSource();
+        private HttpListener dinleyici;
+        private Task dongu = Task.FromResult(true);
+
+        private string sunucu, yetkiKodu, firmaId, firmaAd, bulut, sertifikaUyarisi;
+        private bool? teknoFatura;
+        private DateTime? listeZamani;
+        private List<JObject> cihazlar = new List<JObject>();
+        private int kabloluCihaz;
+        private string sonLisans, sonKontor;
+
+        public WelvaNixCekirdegi(CekirdekAyarlari ayarlar)
+        {
+            a = ayarlar;
+            Gunluk = new DosyaGunlugu(Path.Combine(a.Depo.Kok, "gunluk"), a.Zaman, null);
+            Lisans = new BildirimKuyrugu<LisansUyarisi>();
+            Kontor = new BildirimKuyrugu<KontorUyarisi>();
+            Sepet = new BildirimKuyrugu<string>();
+            string ezik = Environment.GetEnvironmentVariable(PanelDegiskeni);
+            if (!string.IsNullOrWhiteSpace(ezik)) ezikPanel = ezik.Trim();
+            panel = (ezikPanel ?? VarsayilanPanel).TrimEnd('/');
+            http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        }
+
+        public DosyaGunlugu Gunluk { get; private set; }
+        public BildirimKuyrugu<LisansUyarisi> Lisans { get; private set; }
+        public BildirimKuyrugu<KontorUyarisi> Kontor { get; private set; }
+        public BildirimKuyrugu<string> Sepet { get; private set; }
+        public bool YerelAcik { get; private set; }
+        public string YerelAdres { get; private set; }
+        public string YerelHata { get; private set; }
+
+        /// <summary>Ayar <c>yerelPort</c> geçerli bir port ise o, değilse 8642.</summary>
+        public static int YerelPort(DiskAyarDeposu depo)
+        {
+            int port;
+            return int.TryParse(depo.Oku("yerelPort"), NumberStyles.None, CultureInfo.InvariantCulture, out port)
+                && port > 0 && port < 65536 ? port : VarsayilanPort;
+        }
+
+        /// <summary>Yerel adresi açar (açamazsa nedenini <see cref="YerelHata"/>'ya yazar) ve panel döngüsünü başlatır.</summary>
+        public void Baslat()
+        {
+            string adres = "http://127.0.0.1:" + YerelPort(a.Depo) + "/";
+            var d = new HttpListener();
+            d.Prefixes.Add(adres);
+            try
+            {
+                d.Start();
+                dinleyici = d;
+                YerelAdres = adres;
+                YerelAcik = true;
+                Gunluk.Yaz("yerel", "dinliyor: " + adres);
+                Task.Run(() => YerelDongu(d));
+            }
+            catch (Exception e)
+            {
+                YerelHata = "yerel adres açılamadı (" + adres + "): " + e.Message;
+                Gunluk.Yaz("yerel", YerelHata, true);
+                try { d.Close(); } catch (Exception) { }
+            }
+            if (ezikPanel != null) Gunluk.Yaz("panel", "panel adresi ortam değişkeniyle ezildi: " + ezikPanel, true);
+            dongu = Task.Run(() => PanelDongusu(iptal.Token));
+        }
+
+        public CekirdekDurumu Durum()
+        {
+            var jetonlar = new List<JetonDurumu>();
+            foreach (var p in Programlar)
+                jetonlar.Add(new JetonDurumu { Program = p, Var = JetonOku(p) != null });
+            lock (kilit)
+            {
+                return new CekirdekDurumu
+                {
+                    FirmaId = firmaId, FirmaAd = firmaAd, Bulut = bulut, TeknoFatura = teknoFatura,
+                    Sunucu = sunucu, YetkiKodu = yetkiKodu, ListeZamani = listeZamani,
+                    EzikPanelAdresi = ezikPanel, SertifikaUyarisi = sertifikaUyarisi, Jetonlar = jetonlar,
+                    YerelAdres = YerelAdres, YerelHata = YerelHata,
+                    Cihazlar = new List<JObject>(cihazlar), KabloluCihaz = kabloluCihaz,
+                    Fatura = new FaturaOzeti()
+                };
+            }
+        }
+
+        /// <summary>Döngüyü durdurur (en çok <paramref name="bekleme"/> bekler) ve yerel adresi kapatır.</summary>
+        public async Task Durdur(TimeSpan bekleme)
+        {
+            iptal.Cancel();
+            await Task.WhenAny(dongu, Task.Delay(bekleme)).ConfigureAwait(false);
+            YereliKapat();
+            Gunluk.Yaz("program", "çekirdek durdu");
+        }
+
+        public void Dispose()
+        {
+            iptal.Cancel();
+            YereliKapat();
+            http.Dispose();
+        }
+
+        private void YereliKapat()
+        {
+            var d = Interlocked.Exchange(ref dinleyici, null);
+            if (d == null) return;
+            try { d.Close(); } catch (Exception) { }
+            YerelAcik = false;
+        }
+
+        // ---- yerel adres: POS programları → çekirdek ----
+
+        private async Task YerelDongu(HttpListener d)
+        {
+            while (d.IsListening)
+            {
+                HttpListenerContext b;
+                try { b = await d.GetContextAsync().ConfigureAwait(false); }
+                catch (Exception) { return; }   // dinleyici kapandı
+                try { YerelIstek(b); }
+                catch (Exception e)
+                {
+                    Gunluk.Yaz("yerel", "istek işlenemedi: " + e.GetType().Name + ": " + e.Message, true);
+                    try { Yanitla(b, 500, "iç hata"); } catch (Exception) { }
+                }
+            }
+        }
+
+        private void YerelIstek(HttpListenerContext b)
+        {
+            string yol = b.Request.Url.AbsolutePath.TrimEnd('/');
+            string govde;
+            using (var r = new StreamReader(b.Request.InputStream, Encoding.UTF8))
+                govde = r.ReadToEnd();
+            if (b.Request.HttpMethod != "POST") { Yanitla(b, 404, "bilinmeyen uç"); return; }
+
+            if (yol == "/jeton")
+            {
+                var j = Nesne(govde);
+                string program = j == null ? null : (string)j["program"];
+                string jeton = j == null ? null : (string)j["jeton"];
+                if (string.IsNullOrWhiteSpace(program) || string.IsNullOrWhiteSpace(jeton))
+                {
+                    Yanitla(b, 400, "program ve jeton gerekli");
+                    return;
+                }
+                a.JetonDeposu.Yaz(program, jeton);
+                lock (kilit) reddedilenJetonlar.Remove(program);
+                Gunluk.Yaz("jeton", program + " jetonunu gönderdi");
+                Yanitla(b, 200, null);
+            }
+            else if (yol == "/sepet")
+            {
+                var j = Nesne(govde);
+                string metin = j == null ? null : (string)j["metin"];
+                if (string.IsNullOrWhiteSpace(metin)) { Yanitla(b, 400, "metin gerekli"); return; }
+                Sepet.Koy(metin);
+                Yanitla(b, 200, null);
+            }
+            else Yanitla(b, 404, "bilinmeyen uç");
+        }
+
+        private static void Yanitla(HttpListenerContext b, int durum, string hata)
+        {
+            var govde = new JObject { ["ok"] = hata == null };
+            if (hata != null) govde["hata"] = hata;
+            byte[] veri = Encoding.UTF8.GetBytes(govde.ToString(Formatting.None));
+            b.Response.StatusCode = durum;
+            b.Response.ContentType = "application/json; charset=utf-8";
+            b.Response.ContentLength64 = veri.Length;
+            b.Response.OutputStream.Write(veri, 0, veri.Length);
+            b.Response.Close();
+        }
+
+        private static JObject Nesne(string metin)
+        {
+            try { return JToken.Parse(metin) as JObject; }
+            catch (JsonException) { return null; }
+        }
+
+        // ---- panel: çekirdek → panel ----
+
+        private async Task PanelDongusu(CancellationToken t)
+        {
+            while (!t.IsCancellationRequested)
+            {
+                try { await PanelTuru(t).ConfigureAwait(false); }
+                catch (OperationCanceledException) when (t.IsCancellationRequested) { return; }
+                catch (Exception e) { Gunluk.Yaz("panel", "tur hatası: " + e.GetType().Name + ": " + e.Message, true); }
+                try { await Task.Delay(TurAraligi, t).ConfigureAwait(false); }
+                catch (OperationCanceledException) { return; }
+            }
+        }
+
+        /// <summary>Bir tur: /api/ajan; bağlıysa kuyruklar.</summary>
+        internal async Task PanelTuru(CancellationToken t)
+        {
+            bool sertifikaEksik = a.SistemBilgisi.EskiWindows && !a.SistemBilgisi.KokSertifikaVar();
+            lock (kilit)
+                sertifikaUyarisi = sertifikaEksik
+                    ? "ISRG Root X1 kök sertifikası bu bilgisayarda yok: Windows 7'de panele bağlanılamaz. WelvaNix.exe /kur ile ekleyin (yönetici onayı gerekir)."
+                    : null;
+
+            string program = null, jeton = null;
+            foreach (var p in Programlar)
+            {
+                jeton = JetonOku(p);
+                if (jeton != null) { program = p; break; }
+            }
+            if (program == null) { SunucuYaz("jeton-yok", null); return; }
+
+            HttpResponseMessage yanit;
+            using (var istek = PanelIstegi(HttpMethod.Get, "/api/ajan", program, jeton))
+            {
+                try { yanit = await http.SendAsync(istek, t).ConfigureAwait(false); }
+                catch (HttpRequestException e)
+                {
+                    SunucuYaz(SertifikaHatasi(e) ? "sertifika" : "ulasilamiyor", Neden(e));
+                    return;
+                }
+                catch (TaskCanceledException) when (!t.IsCancellationRequested)
+                {
+                    SunucuYaz("ulasilamiyor", "zaman aşımı");
+                    return;
+                }
+            }
+            JObject cevap;
+            using (yanit)
+            {
+                string govde = await yanit.Content.ReadAsStringAsync().ConfigureAwait(false);
+                if (yanit.StatusCode == HttpStatusCode.Unauthorized)
+                {
+                    lock (kilit) reddedilenJetonlar.Add(program);
+                    SunucuYaz("jeton-yok", "panel " + program + " jetonunu reddetti");
+                    return;
+                }
+                if (yanit.StatusCode == HttpStatusCode.Forbidden)
+                {
+                    var j = Nesne(govde);
+                    lock (kilit) yetkiKodu = j == null ? null : (string)j["kod"];
+                    SunucuYaz("yetki-yok", "panel yetki vermedi: " + yetkiKodu);
+                    return;
+                }
+                cevap = yanit.StatusCode == HttpStatusCode.OK ? Nesne(govde) : null;
+                if (cevap == null)
+                {
+                    SunucuYaz("ulasilamiyor", "panel HTTP " + (int)yanit.StatusCode);
+                    return;
+                }
+            }
+            CevabiIsle(cevap);
+        }
+
+        private void CevabiIsle(JObject cevap)
+        {
+            var liste = new List<JObject>();
+            int kablolu = 0;
+            var gelen = cevap["cihazlar"] as JArray;
+            if (gelen != null)
+            {
+                foreach (var c in gelen)
+                {
+                    var cihaz = c as JObject;
+                    if (cihaz == null) continue;
+                    cihaz = (JObject)cihaz.DeepClone();
+                    if ((string)cihaz["yol"] != "TSM")
+                    {
+                        // Kablolu cihazın sırrı ekrana, listeye girmez: depoya gider.
+                        kablolu++;
+                        string id = (string)cihaz["cihazId"];
+                        string sir = (string)cihaz["sir"];
+                        cihaz.Remove("sir");
+                        if (!string.IsNullOrEmpty(sir)) a.CihazSirDeposu.Yaz(id, sir);
+                        cihaz["kabloluDurum"] = a.CihazSirDeposu.Oku(id) != null ? "eşli" : "sır yok";
+                    }
+                    liste.Add(cihaz);
+                }
+            }
+            lock (kilit)
+            {
+                firmaId = (string)cevap["firmaId"];
+                firmaAd = (string)cevap["firmaAd"];
+                bulut = (string)cevap["bulut"];
+                teknoFatura = (bool?)cevap["teknoFatura"];
+                cihazlar = liste;
+                kabloluCihaz = kablolu;
+                listeZamani = a.Zaman.Simdi;
+                yetkiKodu = null;
+            }
+            SunucuYaz("bagli", null);
+
+            bool bitti;
+            string metin = Uyari(cevap["lisans"], ref sonLisans, out bitti);
+            if (metin != null) Lisans.Koy(new LisansUyarisi { Bitti = bitti, Metin = metin });
+            metin = Uyari(cevap["kontor"], ref sonKontor, out bitti);
+            if (metin != null) Kontor.Koy(new KontorUyarisi { Bitti = bitti, Metin = metin });
+        }
+
+        /// <summary>{bitti, metin}: metni son kuyruğa konandan farklıysa döner, değilse null.</summary>
+        private static string Uyari(JToken uyari, ref string son, out bool bitti)
+        {
+            var j = uyari as JObject;
+            bitti = j != null && (bool?)j["bitti"] == true;
+            string metin = j == null ? null : (string)j["metin"];
+            if (string.IsNullOrEmpty(metin) || metin == son) return null;
+            son = metin;
+            return metin;
+        }
+
+        private void SunucuYaz(string durum, string neden)
+        {
+            string onceki;
+            lock (kilit)
+            {
+                onceki = sunucu;
+                sunucu = durum;
+            }
+            if (onceki != durum)
+                Gunluk.Yaz("panel", "sunucu: " + durum + (neden == null ? "" : " (" + neden + ")"), durum != "bagli");
+        }
+
+        private HttpRequestMessage PanelIstegi(HttpMethod yontem, string yol, string program, string jeton)
+        {
+            var istek = new HttpRequestMessage(yontem, panel + yol);
+            istek.Headers.Add("X-Makine", a.MakineKaynagi.Kimlik);
+            istek.Headers.Add("X-Program", program);
+            istek.Headers.Add("X-Jeton", jeton);
+            return istek;
+        }
+
+        /// <summary>Saklı ve panelce reddedilmemiş jeton; yoksa null.</summary>
+        private string JetonOku(string program)
+        {
+            lock (kilit)
+                if (reddedilenJetonlar.Contains(program)) return null;
+            return a.JetonDeposu.Oku(program);
+        }
+
+        private static bool SertifikaHatasi(Exception e)
+        {
+            for (; e != null; e = e.InnerException)
+            {
+                var w = e as WebException;
+                if (w != null && w.Status == WebExceptionStatus.TrustFailure) return true;
+                if (e is AuthenticationException) return true;
+            }
+            return false;
+        }
+
+        private static string Neden(Exception e)
+        {
+            while (e.InnerException != null) e = e.InnerException;
+            return e.Message;
+        }
+    }
+}
