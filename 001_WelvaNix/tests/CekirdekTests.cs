@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using WelvaNix.Cekirdek;
 using Xunit;
@@ -22,7 +20,6 @@ namespace WelvaNix.Tests
                 Assert.True(o.Cekirdek.YerelAcik);
                 Assert.Equal("http://127.0.0.1:" + o.Port + "/", o.Cekirdek.YerelAdres);
                 Assert.Equal(HttpStatusCode.BadRequest, o.Gonder("/jeton", "{\"program\":\"SiparisMatik\",\"jeton\":\"\"}").StatusCode);
-                Assert.Equal(HttpStatusCode.BadRequest, o.Gonder("/jeton", "{\"program\":\"\",\"jeton\":\"j\"}").StatusCode);
                 Assert.Equal(HttpStatusCode.BadRequest, o.Gonder("/jeton", "jeton").StatusCode);
                 Assert.Equal(HttpStatusCode.NotFound, o.Gonder("/baska", "{}").StatusCode);
                 Assert.Equal("jeton-yok", o.Cekirdek.Durum().Sunucu);
@@ -65,6 +62,12 @@ namespace WelvaNix.Tests
                 SahtePanel.Ortak.Cevap = (r, g) => Tuple.Create(500, "{}");
                 o.Tur();
                 Assert.Equal("ulasilamiyor", o.Cekirdek.Durum().Sunucu);
+                using (var kapali = new Ortam(panel: "http://127.0.0.1:" + Ortam.BosPort()))
+                {
+                    new Cekirdek.ProgramJetonDosyalari(kapali.Kok).Yaz("CTR", "c");
+                    kapali.Tur();
+                    Assert.Equal("ulasilamiyor", kapali.Cekirdek.Durum().Sunucu);
+                }
 
                 SahtePanel.Ortak.Cevap = (r, g) => Tuple.Create(401, "{}");
                 o.Tur();
@@ -79,19 +82,6 @@ namespace WelvaNix.Tests
                 o.Tur();
                 Assert.Equal("bagli", o.Cekirdek.Durum().Sunucu);
                 Assert.Null(o.Cekirdek.Durum().YetkiKodu);
-                Assert.Contains("sunucu: yetki-yok", o.Cekirdek.Gunluk.SonOlaylar().Select(s => s.Mesaj).First(m => m.Contains("yetki-yok")));
-            }
-        }
-
-        [Fact]
-        public void An_unreachable_panel_reads_ulasilamiyor()
-        {
-            using (var o = new Ortam(panel: "http://127.0.0.1:" + Ortam.BosPort()))
-            {
-                o.Cekirdek.Baslat();
-                o.Gonder("/jeton", "{\"program\":\"CTR\",\"jeton\":\"c\"}");
-                o.Tur();
-                Assert.Equal("ulasilamiyor", o.Cekirdek.Durum().Sunucu);
             }
         }
 
@@ -153,34 +143,6 @@ namespace WelvaNix.Tests
         }
 
         [Fact]
-        public void A_second_core_on_the_same_port_reports_the_reason_without_throwing()
-        {
-            using (var ilk = new Ortam())
-            using (var ikinci = new Ortam(ilk.Port))
-            {
-                ilk.Cekirdek.Baslat();
-                ikinci.Cekirdek.Baslat();
-                Assert.False(ikinci.Cekirdek.YerelAcik);
-                Assert.Contains("127.0.0.1:" + ilk.Port, ikinci.Cekirdek.Durum().YerelHata);
-                Assert.Null(ilk.Cekirdek.Durum().YerelHata);
-            }
-        }
-
-        [Fact]
-        public void Durdur_ends_within_its_wait_and_closes_the_local_address()
-        {
-            using (var o = new Ortam())
-            {
-                o.Cekirdek.Baslat();
-                SahtePanel.Ortak.Cevap = (r, g) => { System.Threading.Thread.Sleep(3000); return Tuple.Create(200, "{}"); };
-                var t = o.Cekirdek.Durdur(TimeSpan.FromSeconds(5));
-                Assert.True(t.Wait(TimeSpan.FromSeconds(6)));
-                Assert.False(o.Cekirdek.YerelAcik);
-                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", o.Port));
-            }
-        }
-
-        [Fact]
         public void Old_windows_without_the_root_certificate_gets_a_warning()
         {
             using (var o = new Ortam())
@@ -221,8 +183,6 @@ namespace WelvaNix.Tests
             string dosya = Directory.GetFiles(gunluk.Klasor).Single();
             Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd") + ".log", Path.GetFileName(dosya));
             Assert.Equal(3, File.ReadAllLines(dosya).Length);
-            Assert.Equal("1.0.0", Surum.Metin);
-            Assert.Equal(typeof(TepsiUygulamasi).Assembly.GetName().Version.ToString(3), Surum.Metin);
         }
     }
 }

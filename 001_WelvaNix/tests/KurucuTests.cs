@@ -76,7 +76,7 @@ namespace WelvaNix.Tests
         }
 
         [Fact]
-        public void Kur_codes_tell_what_the_refused_admin_step_left_missing()
+        public void Kur_and_Kaldir_codes_tell_what_was_left_undone()
         {
             Assert.Equal(2, new Kurucu(new SahteKurulumOrtami { YoneticiVerir = false }, Gunluk(), 8642).Kur());
             Assert.Equal(6, new Kurucu(new SahteKurulumOrtami { YoneticiVerir = false, Urlacl = true, Eski = true }, Gunluk(), 8642).Kur());
@@ -84,12 +84,7 @@ namespace WelvaNix.Tests
             Assert.Equal(7, new Kurucu(o, Gunluk(), 8642).Kur());
             Assert.Single(o.Adimlar, "yonetici http://127.0.0.1:8642/ D:(A;;GX;;;WD) True");
             Assert.Equal(0, new Kurucu(new SahteKurulumOrtami { Eski = true, Urlacl = true }, Gunluk(), 8642).Kur());
-        }
-
-        [Fact]
-        public void Kur_and_Kaldir_stop_with_3_when_the_running_copy_does_not_close()
-        {
-            var o = new SahteKurulumOrtami { Kapanir = false };
+            o = new SahteKurulumOrtami { Kapanir = false };
             Assert.Equal(3, new Kurucu(o, Gunluk(), 8642).Kur());
             Assert.Equal(3, new Kurucu(o, Gunluk(), 8642).Kaldir());
             Assert.Equal(new[] { "kapat", "kapat" }, o.Adimlar);

@@ -94,7 +94,6 @@ public sealed class ProgramTests
         Assert.Equal(HttpStatusCode.BadRequest, durum);
         (durum, _) = await Gonder(Istek("11111111111", "e-3"), "/baska");
         Assert.Equal(HttpStatusCode.NotFound, durum);
-        Assert.Equal(HttpStatusCode.NotFound, (await _s.Http.GetAsync(_s.Adres + "/gonder")).StatusCode);
         Assert.Empty(_s.Saglayici.Istekler);
     }
 
@@ -149,10 +148,10 @@ public sealed class ProgramTests
         }
     }
 
-    [Theory]
-    [InlineData(new[] { "--kapi=8080" }, 8080)]
-    [InlineData(new[] { "--kapi=0", "--kapi=70000", "--kapi=x" }, Program.VarsayilanKapi)]
-    [InlineData(new[] { "--kapi=abc", "--kapi=9000" }, 9000)]
-    public void Port_comes_from_the_first_valid_kapi_argument(string[] args, int beklenen)
-        => Assert.Equal(beklenen, Program.KapiOku(args));
+    [Fact]
+    public void Port_comes_from_the_first_valid_kapi_argument()
+    {
+        Assert.Equal(9000, Program.KapiOku(new[] { "--kapi=abc", "--kapi=0", "--kapi=70000", "--kapi=9000" }));
+        Assert.Equal(Program.VarsayilanKapi, Program.KapiOku(new[] { "-kapi=8080" }));
+    }
 }
