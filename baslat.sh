@@ -3,6 +3,8 @@
 #   ./baslat.sh welvanix   builds WelvaNix, writes .NET 4.8's Release value into Mono's registry, starts the
 #                          panel stand-in (stubs/Panel, 127.0.0.1:8650) and WelvaNix.exe under the display
 #                          (its own Xvfb :99 with trayer when DISPLAY is unset) with WELVANIX_PANEL pointing at it.
+#   ./baslat.sh zincir     the whole chain: the İşim360 stand-in (127.0.0.1:1456), NortaFen (127.0.0.1:1455) pointed
+#                          at it, then the same as welvanix; the panel stand-in passes invoices to NortaFen.
 set -euo pipefail
 cd "$(dirname "$0")"
 kayit=/tmp/welvanix-baslat
@@ -18,6 +20,14 @@ arka() {  # name, command...: start in the background once, log to $kayit/name.l
 panel() {
   dotnet build -v q -nologo stubs/Panel/Panel.csproj >/dev/null
   arka panel dotnet stubs/Panel/bin/Debug/net10.0/Panel.dll "$PWD/stubs/Panel/panel.json"
+}
+
+zincir() {
+  dotnet build -v q -nologo stubs/Isim360/Isim360.csproj >/dev/null
+  dotnet build -v q -nologo 002_NortaFen/NortaFen.csproj >/dev/null
+  arka isim360 dotnet stubs/Isim360/bin/Debug/net10.0/Isim360.dll "$PWD/stubs/Isim360/isim360.json"
+  arka nortafen env NORTAFEN_ADRES=http://127.0.0.1:1456 NORTAFEN_ANAHTARI=deneme-anahtari \
+    dotnet 002_NortaFen/bin/Debug/net10.0/NortaFen.dll
 }
 
 welvanix() {
@@ -38,5 +48,6 @@ welvanix() {
 
 case "${1:-}" in
   welvanix) panel; welvanix ;;
-  *) echo "usage: $0 welvanix"; exit 2 ;;
+  zincir) zincir; panel; welvanix ;;
+  *) echo "usage: $0 welvanix|zincir"; exit 2 ;;
 esac

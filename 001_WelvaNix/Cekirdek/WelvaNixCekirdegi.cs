@@ -42,6 +42,10 @@ namespace WelvaNix.Cekirdek
         private List<JObject> cihazlar = new List<JObject>();
         private int kabloluCihaz;
         private string sonLisans, sonKontor;
+        private DateTime faturaGunu;
+        private int bugunFatura, bugunReddedilen;
+        private DateTime? sonFaturaZamani;
+        private string sonFaturaDurumu;
 
         public WelvaNixCekirdegi(CekirdekAyarlari ayarlar)
         {
@@ -104,6 +108,7 @@ namespace WelvaNix.Cekirdek
                 jetonlar.Add(new JetonDurumu { Program = p, Var = JetonOku(p) != null });
             lock (kilit)
             {
+                GunuDenetle();
                 return new CekirdekDurumu
                 {
                     FirmaId = firmaId, FirmaAd = firmaAd, Bulut = bulut, TeknoFatura = teknoFatura,
@@ -111,7 +116,13 @@ namespace WelvaNix.Cekirdek
                     EzikPanelAdresi = ezikPanel, SertifikaUyarisi = sertifikaUyarisi, Jetonlar = jetonlar,
                     YerelAdres = YerelAdres, YerelHata = YerelHata,
                     Cihazlar = new List<JObject>(cihazlar), KabloluCihaz = kabloluCihaz,
-                    Fatura = new FaturaOzeti()
+                    BekleyenKomut = Say("kuyruk"), BozukKomut = Say("kuyruk", "bozuk"),
+                    BekleyenFis = Say("fis"), GonderilemeyenFis = Say("fis", "gonderilemedi"), BelirsizFis = Say("fis", "belirsiz"),
+                    Fatura = new FaturaOzeti
+                    {
+                        Bugun = bugunFatura, Reddedilen = bugunReddedilen, SonZaman = sonFaturaZamani,
+                        SonDurum = sonFaturaDurumu, Bekleyen = Say("fatura")
+                    }
                 };
             }
         }
@@ -180,6 +191,18 @@ namespace WelvaNix.Cekirdek
                 lock (kilit) reddedilenJetonlar.Remove(program);
                 Gunluk.Yaz("jeton", program + " jetonunu gönderdi");
                 Yanitla(b, 200, null);
+            }
+            else if (yol == "/komut" || yol == "/fis" || yol == "/fatura")
+            {
+                bool? tekno;
+                lock (kilit) tekno = teknoFatura;
+                if (yol == "/fatura" && tekno != true)
+                {
+                    Yanitla(b, 409, "TeknoFatura açık değil: fatura kasanın kendi yolundan kesilir");
+                    return;
+                }
+                Sirala(yol == "/komut" ? "kuyruk" : yol.Substring(1), govde);
+                Yanitla(b, 202, null);
             }
             else if (yol == "/sepet")
             {
@@ -281,6 +304,188 @@ namespace WelvaNix.Cekirdek
                 }
             }
             CevabiIsle(cevap);
+            await KomutlariGonder(program, jeton, t).ConfigureAwait(false);
+            await FisleriGonder(program, jeton, t).ConfigureAwait(false);
+            await FaturalariGonder(program, jeton, t).ConfigureAwait(false);
+        }
+
+        // ---- kuyruklar: kuyruk\, fis\, fatura\ — en eski önce ----
+
+        private string Klasor(params string[] parca)
+        {
+            var yollar = new List<string> { a.Depo.Kok };
+            yollar.AddRange(parca);
+            return Path.Combine(yollar.ToArray());
+        }
+
+        private int Say(params string[] parca)
+        {
+            string k = Klasor(parca);
+            return Directory.Exists(k) ? Directory.GetFiles(k, "*.json").Length : 0;
+        }
+
+        /// <summary>Adı zamana göre sıralanan bir dosya; önce geçici adla yazılır, yarım dosya okunmaz.</summary>
+        private void Sirala(string klasor, string govde)
+        {
+            string k = Klasor(klasor);
+            Directory.CreateDirectory(k);
+            string ad = Path.Combine(k, DateTime.UtcNow.Ticks.ToString("D19", CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(ad + ".yaziliyor", govde, Encoding.UTF8);
+            File.Move(ad + ".yaziliyor", ad + ".json");
+        }
+
+        private string[] Sirada(string klasor)
+        {
+            string k = Klasor(klasor);
+            if (!Directory.Exists(k)) return new string[0];
+            var dosyalar = Directory.GetFiles(k, "*.json");
+            Array.Sort(dosyalar, StringComparer.Ordinal);
+            return dosyalar;
+        }
+
+        private static void Tasi(string dosya, string altKlasor)
+        {
+            string k = Path.Combine(Path.GetDirectoryName(dosya), altKlasor);
+            Directory.CreateDirectory(k);
+            File.Move(dosya, Path.Combine(k, Path.GetFileName(dosya)));
+        }
+
+        private async Task<HttpResponseMessage> PanelePost(string yol, string govde, string program, string jeton, CancellationToken t)
+        {
+            var istek = PanelIstegi(HttpMethod.Post, yol, program, jeton);
+            istek.Content = new StringContent(govde, Encoding.UTF8, "application/json");
+            using (istek)
+                return await http.SendAsync(istek, t).ConfigureAwait(false);
+        }
+
+        private async Task KomutlariGonder(string program, string jeton, CancellationToken t)
+        {
+            foreach (var dosya in Sirada("kuyruk"))
+            {
+                string govde = File.ReadAllText(dosya, Encoding.UTF8);
+                if (!JsonMu(govde))
+                {
+                    Tasi(dosya, "bozuk");
+                    Gunluk.Yaz("komut", Path.GetFileName(dosya) + " JSON değil: kuyruk\\bozuk klasörüne taşındı", true);
+                    continue;
+                }
+                try
+                {
+                    using (var yanit = await PanelePost("/api/komut", govde, program, jeton, t).ConfigureAwait(false))
+                    {
+                        if (!yanit.IsSuccessStatusCode) continue;   // bir sonraki turda yine denenir
+                    }
+                }
+                catch (HttpRequestException) { continue; }
+                catch (TaskCanceledException) when (!t.IsCancellationRequested) { continue; }
+                File.Delete(dosya);
+                Gunluk.Yaz("komut", "panele gönderildi");
+            }
+        }
+
+        private async Task FisleriGonder(string program, string jeton, CancellationToken t)
+        {
+            foreach (var dosya in Sirada("fis"))
+            {
+                string govde = File.ReadAllText(dosya, Encoding.UTF8);
+                int durum;
+                try
+                {
+                    using (var yanit = await PanelePost("/api/fis", govde, program, jeton, t).ConfigureAwait(false))
+                        durum = (int)yanit.StatusCode;
+                }
+                catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !t.IsCancellationRequested))
+                {
+                    // Gövde gittiyse fiş panelde kesilmiş olabilir: yeniden gönderilmez, kasa karar verir.
+                    if (!GittiMi(e)) continue;
+                    Tasi(dosya, "belirsiz");
+                    Gunluk.Yaz("fis", "panelin cevabı alınamadı; fiş belirsiz (kasada karar): " + Neden(e), true);
+                    continue;
+                }
+                if (durum >= 200 && durum < 300)
+                {
+                    File.Delete(dosya);
+                    Gunluk.Yaz("fis", "panele gönderildi");
+                }
+                else if (durum >= 400 && durum < 500)
+                {
+                    Tasi(dosya, "gonderilemedi");
+                    Gunluk.Yaz("fis", "panel fişi reddetti (HTTP " + durum + "); fis\\gonderilemedi klasöründe", true);
+                }
+            }
+        }
+
+        private async Task FaturalariGonder(string program, string jeton, CancellationToken t)
+        {
+            foreach (var dosya in Sirada("fatura"))
+            {
+                JObject sonuc;
+                try
+                {
+                    using (var yanit = await PanelePost("/api/fatura", File.ReadAllText(dosya, Encoding.UTF8), program, jeton, t).ConfigureAwait(false))
+                    {
+                        if (yanit.StatusCode != HttpStatusCode.OK) continue;
+                        sonuc = Nesne(await yanit.Content.ReadAsStringAsync().ConfigureAwait(false));
+                    }
+                }
+                catch (HttpRequestException) { continue; }
+                catch (TaskCanceledException) when (!t.IsCancellationRequested) { continue; }
+                if (sonuc == null) continue;
+
+                if ((bool?)sonuc["ok"] == true)
+                {
+                    File.Delete(dosya);
+                    string no = (string)sonuc["faturaNo"];
+                    lock (kilit)
+                    {
+                        GunuDenetle();
+                        bugunFatura++;
+                        sonFaturaZamani = a.Zaman.Simdi;
+                        sonFaturaDurumu = "kesildi" + (string.IsNullOrEmpty(no) ? "" : ": " + no);
+                    }
+                    Gunluk.Yaz("fatura", "fatura kesildi" + (string.IsNullOrEmpty(no) ? "" : ": " + no));
+                }
+                else if ((bool?)sonuc["yenidenDenenebilir"] != true)
+                {
+                    File.Delete(dosya);
+                    lock (kilit)
+                    {
+                        GunuDenetle();
+                        bugunReddedilen++;
+                    }
+                    Gunluk.Yaz("fatura", "fatura reddedildi: " + (string)sonuc["hata"], true);
+                }
+            }
+        }
+
+        /// <summary>Günün sayıları <see cref="IZaman"/>'ın tarihi değişince sıfırlanır (kilit içinde çağrılır).</summary>
+        private void GunuDenetle()
+        {
+            var bugun = a.Zaman.Simdi.Date;
+            if (bugun == faturaGunu) return;
+            faturaGunu = bugun;
+            bugunFatura = 0;
+            bugunReddedilen = 0;
+        }
+
+        private static bool JsonMu(string metin)
+        {
+            try { JToken.Parse(metin); return true; }
+            catch (JsonException) { return false; }
+        }
+
+        /// <summary>Bağlantı kurulamadıysa gövde gitmemiştir; başka her hatada gitmiş olabilir.</summary>
+        private static bool GittiMi(Exception e)
+        {
+            for (; e != null; e = e.InnerException)
+            {
+                var w = e as WebException;
+                if (w != null && (w.Status == WebExceptionStatus.ConnectFailure || w.Status == WebExceptionStatus.NameResolutionFailure))
+                    return false;
+                var s = e as System.Net.Sockets.SocketException;
+                if (s != null && s.SocketErrorCode == System.Net.Sockets.SocketError.ConnectionRefused) return false;
+            }
+            return true;
         }
 
         private void CevabiIsle(JObject cevap)

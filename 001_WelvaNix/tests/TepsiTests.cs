@@ -20,6 +20,14 @@ namespace WelvaNix.Tests
 
         public Tepsi(Ortam o)
         {
+            // Application.Run(uyg) ends when the tray raises ThreadExit.
+            Uyg = Oku(() => new TepsiUygulamasi(o.Cekirdek));
+            Uyg.ThreadExit += (s, e) => cikti.Set();
+            Alan<System.Threading.Tasks.Task>("baslama").Wait(TimeSpan.FromSeconds(10));
+        }
+
+        public static T Oku<T>(Func<T> f)
+        {
             if (baglam == null)
             {
                 var hazir = new ManualResetEvent(false);
@@ -35,17 +43,22 @@ namespace WelvaNix.Tests
                 arayuz.Start();
                 hazir.WaitOne();
             }
-            // Application.Run(uyg) ends when the tray raises ThreadExit.
-            Uyg = Oku(() => new TepsiUygulamasi(o.Cekirdek));
-            Uyg.ThreadExit += (s, e) => cikti.Set();
-            Alan<System.Threading.Tasks.Task>("baslama").Wait(TimeSpan.FromSeconds(10));
-        }
-
-        public T Oku<T>(Func<T> f)
-        {
             T sonuc = default(T);
             baglam.Send(_ => sonuc = f(), null);
             return sonuc;
+        }
+
+        /// <summary>A label's text in the status window drawn for <paramref name="d"/>.</summary>
+        public static string Pencere(Cekirdek.CekirdekDurumu d, string etiket)
+        {
+            return Oku(() =>
+            {
+                using (var p = new DurumPenceresi())
+                {
+                    p.Yenile(d, new Cekirdek.GunlukSatiri[0]);
+                    return Ortam.Alan<Label>(p, etiket).Text;
+                }
+            });
         }
 
         public T Alan<T>(string ad) { return Oku(() => Ortam.Alan<T>(Uyg, ad)); }
@@ -113,7 +126,7 @@ namespace WelvaNix.Tests
                 t.Bekle(() => t.Ipucu.Contains("bağlı"));
                 t.Goster();
                 var p = t.Alan<DurumPenceresi>("pencere");
-                Func<string, string> metin = ad => t.Oku(() => Ortam.Alan<Label>(p, ad).Text);
+                Func<string, string> metin = ad => Tepsi.Oku(() => Ortam.Alan<Label>(p, ad).Text);
                 Assert.Equal("Lezzet (F-7)", metin("firma"));
                 Assert.StartsWith("bağlı · DİKKAT: panel adresi ortam değişkeniyle ezildi: " + SahtePanel.Ortak.Adres, metin("sunucu"));
                 Assert.Equal("CTR (programın kendi jetonu)", metin("jeton"));
@@ -121,7 +134,7 @@ namespace WelvaNix.Tests
                 Assert.Equal("boş · 1 kablolu cihaz", metin("kuyruk"));
                 Assert.StartsWith("TeknoFatura açık", metin("fatura"));
                 Assert.Equal("sürüm 1.0.0", metin("program"));
-                var satirlar = t.Oku(() => Ortam.Alan<ListView>(p, "cihazlar").Items.Cast<ListViewItem>()
+                var satirlar = Tepsi.Oku(() => Ortam.Alan<ListView>(p, "cihazlar").Items.Cast<ListViewItem>()
                     .Select(s => string.Join("|", s.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text))).ToArray());
                 Assert.Equal(new[]
                 {
@@ -130,9 +143,9 @@ namespace WelvaNix.Tests
                     "K3|Bahçe|||TSM||kullanılamaz (servis dışı)"
                 }, satirlar);
 
-                t.Oku(() => { p.Close(); return 0; });
-                Assert.False(t.Oku(() => p.Visible));
-                Assert.False(t.Oku(() => p.IsDisposed));
+                Tepsi.Oku(() => { p.Close(); return 0; });
+                Assert.False(Tepsi.Oku(() => p.Visible));
+                Assert.False(Tepsi.Oku(() => p.IsDisposed));
             }
         }
 
@@ -148,9 +161,9 @@ namespace WelvaNix.Tests
                     t.Bekle(() => t.Ipucu == "WelvaNix — yerel adres açılamadı");
                     Assert.True(t.Renk("kirmizi"));
                     t.Goster();
-                    var yerel = t.Oku(() => Ortam.Alan<Label>(t.Alan<DurumPenceresi>("pencere"), "yerel"));
-                    Assert.StartsWith("yerel adres açılamadı (http://127.0.0.1:" + o.Port + "/)", t.Oku(() => yerel.Text));
-                    Assert.Equal(Color.FromArgb(180, 30, 40), t.Oku(() => yerel.ForeColor));
+                    var yerel = Tepsi.Oku(() => Ortam.Alan<Label>(t.Alan<DurumPenceresi>("pencere"), "yerel"));
+                    Assert.StartsWith("yerel adres açılamadı (http://127.0.0.1:" + o.Port + "/)", Tepsi.Oku(() => yerel.Text));
+                    Assert.Equal(Color.FromArgb(180, 30, 40), Tepsi.Oku(() => yerel.ForeColor));
                 }
             }
         }
@@ -165,10 +178,10 @@ namespace WelvaNix.Tests
                 SahtePanel.Ortak.Cevap = (r, g) => Tuple.Create(200,
                     "{\"lisans\":{\"bitti\":false,\"metin\":\"Lisans 3 gün sonra bitiyor.\"},\"kontor\":{\"bitti\":true,\"metin\":\"Kontör bitti.\"}}");
                 o.Tur();
-                t.Bekle(() => t.Oku(() => Ortam.Alan<Form>(t.Uyg, "bildirim") != null && Ortam.Alan<Form>(t.Uyg, "doldu") != null));
+                t.Bekle(() => Tepsi.Oku(() => Ortam.Alan<Form>(t.Uyg, "bildirim") != null && Ortam.Alan<Form>(t.Uyg, "doldu") != null));
                 var bildirim = t.Alan<LisansBildirimi>("bildirim");
-                Assert.True(t.Oku(() => bildirim.Visible));
-                Assert.True(t.Oku(() => t.Alan<LisansDolduPenceresi>("doldu").Visible));
+                Assert.True(Tepsi.Oku(() => bildirim.Visible));
+                Assert.True(Tepsi.Oku(() => t.Alan<LisansDolduPenceresi>("doldu").Visible));
 
                 Assert.Contains("Lisans 3 gün sonra bitiyor.", o.Cekirdek.Gunluk.SonOlaylar().Select(s => s.Mesaj));
             }

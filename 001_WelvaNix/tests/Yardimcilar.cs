@@ -14,45 +14,64 @@ using Xunit;
 
 namespace WelvaNix.Tests
 {
-    /// <summary>Test helper: the web panel on a loopback port; each test sets its answer.</summary>
+    /// <summary>
+    /// Test helper: the web panel on a loopback port; each test sets its answer by path and body. A null
+    /// answer closes the connection after the request was read: the answer is lost.
+    /// </summary>
     public sealed class SahtePanel
     {
         public static readonly SahtePanel Ortak = new SahtePanel();
-        private readonly HttpListener dinleyici = new HttpListener();
+        private readonly TcpListener dinleyici = new TcpListener(IPAddress.Loopback, 0);
         public readonly List<string> Istekler = new List<string>();
-        public Func<HttpListenerRequest, string, Tuple<int, string>> Cevap;
+        public Func<string, string, Tuple<int, string>> Cevap;
         public string Adres { get; private set; }
 
         private SahtePanel()
         {
-            Adres = "http://127.0.0.1:" + Ortam.BosPort();
-            dinleyici.Prefixes.Add(Adres + "/");
             dinleyici.Start();
-            new Thread(Dongu) { IsBackground = true }.Start();
+            Adres = "http://127.0.0.1:" + ((IPEndPoint)dinleyici.LocalEndpoint).Port;
+            new Thread(() => { while (true) Isle(dinleyici.AcceptTcpClient()); }) { IsBackground = true }.Start();
         }
 
-        private void Dongu()
+        private void Isle(TcpClient istemci)
         {
-            while (true)
+            using (istemci)
             {
-                var b = dinleyici.GetContext();
-                string govde = new StreamReader(b.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                var akis = istemci.GetStream();
+                var okuyucu = new StreamReader(akis, Encoding.UTF8);
+                string[] ilk = okuyucu.ReadLine().Split(' ');
+                var baslik = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                for (string satir; (satir = okuyucu.ReadLine()) != "";)
+                    baslik[satir.Substring(0, satir.IndexOf(':'))] = satir.Substring(satir.IndexOf(':') + 1).Trim();
+                Func<string, string> b = ad => baslik.ContainsKey(ad) ? baslik[ad] : "";
+                if (b("Expect") != "") Yaz(akis, "HTTP/1.1 100 Continue\r\n\r\n");
+                var govde = new StringBuilder();
+                while (Encoding.UTF8.GetByteCount(govde.ToString()) < int.Parse("0" + b("Content-Length"))) govde.Append((char)okuyucu.Read());
                 lock (Istekler)
-                    Istekler.Add(b.Request.HttpMethod + " " + b.Request.Url.AbsolutePath + " " + b.Request.Headers["X-Makine"]
-                        + " " + b.Request.Headers["X-Program"] + " " + b.Request.Headers["X-Jeton"] + (govde.Length > 0 ? " " + govde : ""));
-                var c = Cevap == null ? Tuple.Create(404, "{}") : Cevap(b.Request, govde);
-                if (c == null) { b.Response.Abort(); continue; }
+                    Istekler.Add(ilk[0] + " " + ilk[1] + " " + b("X-Makine") + " " + b("X-Program") + " " + b("X-Jeton") + (govde.Length > 0 ? " " + govde : ""));
+                var c = Cevap == null ? Tuple.Create(404, "{}") : Cevap(ilk[1], govde.ToString());
+                if (c == null) return;
                 byte[] veri = Encoding.UTF8.GetBytes(c.Item2);
-                b.Response.StatusCode = c.Item1;
-                b.Response.OutputStream.Write(veri, 0, veri.Length);
-                b.Response.Close();
+                Yaz(akis, "HTTP/1.1 " + c.Item1 + " X\r\nContent-Length: " + veri.Length + "\r\nConnection: close\r\n\r\n");
+                akis.Write(veri, 0, veri.Length);
             }
+        }
+
+        private static void Yaz(Stream akis, string metin)
+        {
+            byte[] veri = Encoding.ASCII.GetBytes(metin);
+            akis.Write(veri, 0, veri.Length);
         }
 
         public string[] Al()
         {
             lock (Istekler) { var a = Istekler.ToArray(); Istekler.Clear(); return a; }
         }
+    }
+
+    public sealed class SahteZaman : IZaman
+    {
+        public DateTime Simdi { get; set; }
     }
 
     public sealed class SahteSistem : ISistemBilgisi
@@ -73,7 +92,7 @@ namespace WelvaNix.Tests
         public readonly int Port;
         public static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
 
-        public Ortam(int? port = null, IProgramOrtami programOrtami = null, string panel = null)
+        public Ortam(int? port = null, IProgramOrtami programOrtami = null, string panel = null, IZaman zaman = null)
         {
             Environment.SetEnvironmentVariable(WelvaNixCekirdegi.PanelDegiskeni, panel ?? SahtePanel.Ortak.Adres);
             SahtePanel.Ortak.Cevap = (r, g) => Tuple.Create(200, Firma);
@@ -88,7 +107,7 @@ namespace WelvaNix.Tests
                 CihazSirDeposu = new CihazSirDosyalari(Kok),
                 SistemBilgisi = Sistem,
                 Depo = Depo,
-                Zaman = new SistemZamani(),
+                Zaman = zaman ?? new SistemZamani(),
                 ProgramOrtami = programOrtami
             });
         }

@@ -4,15 +4,22 @@
 //   GET /api/ajan  checks X-Program / X-Jeton against "jetonlar" (401) and X-Makine against "makineler"
 //                  (name or "*" → "onayli", "iptal"; unlisted → 403 onay-bekliyor), then answers the firm,
 //                  the devices, a licence notice from "lisansBitis" (ended, or ending within 7 days) and
-//                  a credit notice from "kontor" (0, or 10 and less).
+//                  a credit notice from "kontor" less the credits spent (0, or 10 and less).
+//   POST /api/komut takes and prints a command.
+//   POST /api/fis   takes and prints a receipt; one whose "cihazId" is not among "cihazlar": 422.
+//   POST /api/fatura passes the request to NortaFen's /gonder ("nortafen" address) and returns its
+//                  answer; an issued invoice spends one credit.
 using System.Globalization;
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 string dosya = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "panel.json");
 JsonNode Oku() => JsonNode.Parse(File.ReadAllText(dosya))!;
 int kapi = (int)Oku()["kapi"]!;
+int harcanan = 0;
+HttpClient nortaFen = new() { Timeout = TimeSpan.FromSeconds(60) };
 
 using HttpListener dinleyici = new();
 dinleyici.Prefixes.Add($"http://127.0.0.1:{kapi}/");
@@ -23,7 +30,8 @@ while (true)
 {
     HttpListenerContext b = await dinleyici.GetContextAsync();
     string yol = b.Request.Url!.AbsolutePath;
-    (int durum, JsonNode yanit) = Isle(b.Request, yol, Oku());
+    string govde = new StreamReader(b.Request.InputStream, Encoding.UTF8).ReadToEnd();
+    (int durum, JsonNode yanit) = await Isle(b.Request, yol, govde, Oku());
     string metin = yanit.ToJsonString();
     Console.WriteLine($"[panel] {b.Request.HttpMethod} {yol} {b.Request.Headers["X-Program"]}@{b.Request.Headers["X-Makine"]} -> {durum}");
     byte[] veri = Encoding.UTF8.GetBytes(metin);
@@ -34,7 +42,7 @@ while (true)
     b.Response.Close();
 }
 
-(int, JsonNode) Isle(HttpListenerRequest istek, string yol, JsonNode ayar)
+async Task<(int, JsonNode)> Isle(HttpListenerRequest istek, string yol, string govde, JsonNode ayar)
 {
     string? program = istek.Headers["X-Program"];
     string? jeton = istek.Headers["X-Jeton"];
@@ -45,6 +53,36 @@ while (true)
     if (onay != "onayli") return (403, new JsonObject { ["kod"] = onay });
 
     if (istek.HttpMethod == "GET" && yol == "/api/ajan") return (200, Ajan(ayar));
+    if (istek.HttpMethod != "POST") return (404, new JsonObject { ["kod"] = "bilinmeyen-uc" });
+    if (yol == "/api/komut")
+    {
+        Console.WriteLine("[panel] komut: " + govde);
+        return (200, new JsonObject { ["ok"] = true });
+    }
+    if (yol == "/api/fis")
+    {
+        string? cihaz;
+        try { cihaz = (string?)JsonNode.Parse(govde)?["cihazId"]; }
+        catch (JsonException) { return (400, new JsonObject { ["kod"] = "json-degil" }); }
+        if (!ayar["cihazlar"]!.AsArray().Any(c => (string?)c!["cihazId"] == cihaz))
+            return (422, new JsonObject { ["kod"] = "bilinmeyen-cihaz", ["cihazId"] = cihaz });
+        Console.WriteLine("[panel] fiş: " + govde);
+        return (200, new JsonObject { ["ok"] = true });
+    }
+    if (yol == "/api/fatura")
+    {
+        HttpResponseMessage cevap;
+        try
+        {
+            cevap = await nortaFen.PostAsync((string)ayar["nortafen"]! + "/gonder",
+                new StringContent(govde, Encoding.UTF8, "application/json"));
+        }
+        catch (HttpRequestException e) { return (502, new JsonObject { ["kod"] = "e-belge-ulasilamiyor", ["hata"] = e.Message }); }
+        JsonNode sonuc = JsonNode.Parse(await cevap.Content.ReadAsStringAsync())!;
+        if ((bool?)sonuc["ok"] == true) Interlocked.Increment(ref harcanan);
+        Console.WriteLine("[panel] fatura: " + sonuc.ToJsonString());
+        return (200, sonuc);
+    }
     return (404, new JsonObject { ["kod"] = "bilinmeyen-uc" });
 }
 
@@ -53,7 +91,7 @@ JsonNode Ajan(JsonNode ayar)
     JsonObject cevap = ayar["firma"]!.DeepClone().AsObject();
     cevap["cihazlar"] = ayar["cihazlar"]!.DeepClone();
     cevap["lisans"] = Lisans((string?)ayar["lisansBitis"]);
-    cevap["kontor"] = Kontor((int?)ayar["kontor"]);
+    cevap["kontor"] = Kontor((int?)ayar["kontor"] - harcanan);
     return cevap;
 }
 
