@@ -36,7 +36,7 @@ namespace WelvaNix.Cekirdek
         private HttpListener dinleyici;
         private Task dongu = Task.FromResult(true);
 
-        private string sunucu, yetkiKodu, firmaId, firmaAd, bulut, sertifikaUyarisi;
+        private string sunucu, yetkiKodu, firmaId, firmaAd, bulut, sertifikaUyarisi, guncelleme;
         private bool? teknoFatura;
         private DateTime? listeZamani;
         private List<JObject> cihazlar = new List<JObject>();
@@ -122,7 +122,8 @@ namespace WelvaNix.Cekirdek
                     {
                         Bugun = bugunFatura, Reddedilen = bugunReddedilen, SonZaman = sonFaturaZamani,
                         SonDurum = sonFaturaDurumu, Bekleyen = Say("fatura")
-                    }
+                    },
+                    Guncelleme = guncelleme
                 };
             }
         }
@@ -307,6 +308,69 @@ namespace WelvaNix.Cekirdek
             await KomutlariGonder(program, jeton, t).ConfigureAwait(false);
             await FisleriGonder(program, jeton, t).ConfigureAwait(false);
             await FaturalariGonder(program, jeton, t).ConfigureAwait(false);
+            await Guncelle(cevap["guncelleme"] as JObject, program, jeton, t).ConfigureAwait(false);
+        }
+
+        // ---- kendini güncelleme ----
+
+        /// <summary>
+        /// Panel yeni bir sürüm sunarsa indirir, çalışanı <c>.eski</c>'ye çeker, yenisini yerine koyar, kaydı yazar ve
+        /// yeni sürümü <c>/guncellendi &lt;pid&gt;</c> ile başlatıp kapanır. Geri alınan sürüm 24 saat atlanır.
+        /// </summary>
+        private async Task Guncelle(JObject teklif, string program, string jeton, CancellationToken t)
+        {
+            string surum = teklif == null ? null : (string)teklif["surum"];
+            string adres = teklif == null ? null : (string)teklif["adres"];
+            if (string.IsNullOrEmpty(adres) || !Surum.Yeni(surum, Surum.Metin))
+            {
+                lock (kilit) guncelleme = null;
+                return;
+            }
+            string[] kayit = (a.Depo.Oku(GuncellemeSonrasi.Ayar) ?? "").Split('|');
+            DateTime denendi;
+            if (kayit.Length == 2 && kayit[0] == surum
+                && DateTime.TryParse(kayit[1], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out denendi)
+                && a.Zaman.Simdi - denendi < TimeSpan.FromHours(24))
+            {
+                lock (kilit)
+                    guncelleme = surum + " atlandı: geri alınmıştı, "
+                        + denendi.AddHours(24).ToString("dd.MM HH:mm", CultureInfo.InvariantCulture) + " sonrası yeniden denenir";
+                return;
+            }
+
+            lock (kilit) guncelleme = surum + " indiriliyor";
+            Gunluk.Yaz("guncelleme", "WelvaNix " + surum + " indiriliyor: " + adres);
+            byte[] veri;
+            using (var istek = PanelIstegi(HttpMethod.Get, adres, program, jeton))
+            {
+                try
+                {
+                    using (var yanit = await http.SendAsync(istek, t).ConfigureAwait(false))
+                    {
+                        if (!yanit.IsSuccessStatusCode) throw new HttpRequestException("HTTP " + (int)yanit.StatusCode);
+                        veri = await yanit.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                    }
+                }
+                catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !t.IsCancellationRequested))
+                {
+                    lock (kilit) guncelleme = surum + " indirilemedi (" + Neden(e) + ")";
+                    Gunluk.Yaz("guncelleme", "WelvaNix " + surum + " indirilemedi: " + Neden(e), true);
+                    return;
+                }
+            }
+
+            var o = a.ProgramOrtami;
+            string yol = o.CalisanYol;
+            File.WriteAllBytes(yol + ".yeni", veri);
+            if (File.Exists(yol + ".eski")) File.Delete(yol + ".eski");
+            // Çalışan dosya silinemez ama adı değişebilir.
+            File.Move(yol, yol + ".eski");
+            File.Move(yol + ".yeni", yol);
+            a.Depo.Yaz(GuncellemeSonrasi.Ayar, surum + "|" + a.Zaman.Simdi.ToString("o", CultureInfo.InvariantCulture));
+            lock (kilit) guncelleme = surum + " kuruldu, yeni sürüm başlatılıyor";
+            Gunluk.Yaz("guncelleme", "WelvaNix " + surum + " indirildi; eski sürüm " + Path.GetFileName(yol) + ".eski, yeni sürüm başlatılıyor");
+            o.Baslat(yol, "/guncellendi " + o.SurecNo);
+            o.Kapan();
         }
 
         // ---- kuyruklar: kuyruk\, fis\, fatura\ — en eski önce ----
@@ -558,7 +622,8 @@ namespace WelvaNix.Cekirdek
 
         private HttpRequestMessage PanelIstegi(HttpMethod yontem, string yol, string program, string jeton)
         {
-            var istek = new HttpRequestMessage(yontem, panel + yol);
+            // Güncelleme dosyasının adresi tam da gelebilir.
+            var istek = new HttpRequestMessage(yontem, yol.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? yol : panel + yol);
             istek.Headers.Add("X-Makine", a.MakineKaynagi.Kimlik);
             istek.Headers.Add("X-Program", program);
             istek.Headers.Add("X-Jeton", jeton);

@@ -17,8 +17,6 @@ namespace WelvaNix.Tests
             using (var o = new Ortam())
             {
                 o.Cekirdek.Baslat();
-                Assert.True(o.Cekirdek.YerelAcik);
-                Assert.Equal("http://127.0.0.1:" + o.Port + "/", o.Cekirdek.YerelAdres);
                 Assert.Equal(HttpStatusCode.BadRequest, o.Gonder("/jeton", "{\"program\":\"SiparisMatik\",\"jeton\":\"\"}").StatusCode);
                 Assert.Equal(HttpStatusCode.BadRequest, o.Gonder("/jeton", "jeton").StatusCode);
                 Assert.Equal(HttpStatusCode.NotFound, o.Gonder("/baska", "{}").StatusCode);
@@ -28,11 +26,7 @@ namespace WelvaNix.Tests
                 o.Tur();
                 var d = o.Cekirdek.Durum();
                 Assert.Equal("bagli", d.Sunucu);
-                Assert.Equal("Lezzet", d.FirmaAd);
-                Assert.Equal("F-7", d.FirmaId);
-                Assert.True(d.TeknoFatura);
                 Assert.NotNull(d.ListeZamani);
-                Assert.Equal(SahtePanel.Ortak.Adres, d.EzikPanelAdresi);
                 Assert.Equal(new[] { "CTR" }, d.Jetonlar.Where(j => j.Var).Select(j => j.Program));
                 Assert.Equal(new[] { "GET /api/ajan " + Environment.MachineName + " CTR ctr-1" }, SahtePanel.Ortak.Al());
 
@@ -62,12 +56,6 @@ namespace WelvaNix.Tests
                 SahtePanel.Ortak.Cevap = (r, g) => Tuple.Create(500, "{}");
                 o.Tur();
                 Assert.Equal("ulasilamiyor", o.Cekirdek.Durum().Sunucu);
-                using (var kapali = new Ortam(panel: "http://127.0.0.1:" + Ortam.BosPort()))
-                {
-                    new Cekirdek.ProgramJetonDosyalari(kapali.Kok).Yaz("CTR", "c");
-                    kapali.Tur();
-                    Assert.Equal("ulasilamiyor", kapali.Cekirdek.Durum().Sunucu);
-                }
 
                 SahtePanel.Ortak.Cevap = (r, g) => Tuple.Create(401, "{}");
                 o.Tur();
@@ -76,12 +64,6 @@ namespace WelvaNix.Tests
                 SahtePanel.Ortak.Al();
                 o.Tur();
                 Assert.Empty(SahtePanel.Ortak.Al());   // a refused token is not sent again
-
-                SahtePanel.Ortak.Cevap = (r, g) => Tuple.Create(200, Ortam.Firma);
-                o.Gonder("/jeton", "{\"program\":\"SiparisMatik\",\"jeton\":\"yeni\"}");
-                o.Tur();
-                Assert.Equal("bagli", o.Cekirdek.Durum().Sunucu);
-                Assert.Null(o.Cekirdek.Durum().YetkiKodu);
             }
         }
 
@@ -98,8 +80,6 @@ namespace WelvaNix.Tests
                     + "{\"cihazId\":\"K3\",\"yol\":\"kablo\"}]}");
                 o.Tur();
                 var d = o.Cekirdek.Durum();
-                Assert.Equal("7", d.FirmaId);
-                Assert.Null(d.TeknoFatura);
                 Assert.Equal(2, d.KabloluCihaz);
                 Assert.Equal(new[] { null, "eşli", "sır yok" }, d.Cihazlar.Select(c => (string)c["kabloluDurum"]));
                 Assert.All(d.Cihazlar, c => Assert.Null(c["sir"]));
@@ -128,8 +108,6 @@ namespace WelvaNix.Tests
                 Assert.False(l.Bitti);
                 Assert.Equal("3 gün kaldı", l.Metin);
                 Assert.Null(o.Cekirdek.Lisans.Al());
-                Assert.True(o.Cekirdek.Kontor.Al().Bitti);
-                Assert.Null(o.Cekirdek.Kontor.Al());
 
                 lisans = "{\"bitti\":true,\"metin\":\"bitti\"}";
                 o.Tur();

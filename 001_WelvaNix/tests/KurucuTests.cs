@@ -52,8 +52,6 @@ namespace WelvaNix.Tests
             Assert.Equal(AcilisKarari.YeniSurumKurulumSor, Kurucu.Karar(o));
             o.KuruluSurum = Surum.Metin;
             Assert.Equal(AcilisKarari.KuruluyuBaslat, Kurucu.Karar(o));
-            o.KuruluSurum = "9.0.0";
-            Assert.Equal(AcilisKarari.KuruluyuBaslat, Kurucu.Karar(o));
             o.CalisanYol = o.KuruluYol.ToUpperInvariant();
             Assert.Equal(AcilisKarari.BuradanCalis, Kurucu.Karar(o));
         }

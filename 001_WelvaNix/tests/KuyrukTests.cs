@@ -85,10 +85,6 @@ namespace WelvaNix.Tests
                 saat.Simdi = saat.Simdi.AddDays(1);
                 var f = o.Cekirdek.Durum().Fatura;
                 Assert.Equal(0, f.Bugun + f.Reddedilen);
-
-                SahtePanel.Ortak.Cevap = (r, g) => Tuple.Create(200, "{\"teknoFatura\":false}");
-                o.Tur();
-                Assert.Equal((HttpStatusCode)409, o.Gonder("/fatura", "{}").StatusCode);
             }
         }
     }

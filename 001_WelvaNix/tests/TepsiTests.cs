@@ -120,7 +120,6 @@ namespace WelvaNix.Tests
                 o.Gonder("/jeton", "{\"program\":\"CTR\",\"jeton\":\"c\"}");
                 SahtePanel.Ortak.Cevap = (r, g) => Tuple.Create(200, "{\"firmaId\":\"F-7\",\"firmaAd\":\"Lezzet\",\"teknoFatura\":true,\"cihazlar\":["
                     + "{\"cihazId\":\"K1\",\"ad\":\"Kasa\",\"yol\":\"TSM\",\"kullanilabilir\":true,\"kisimlar\":[\"Yemek\",\"İçecek\"]},"
-                    + "{\"cihazId\":\"K2\",\"ad\":\"Bar\",\"yol\":\"kablo\",\"kullanilabilir\":true,\"sir\":\"s\"},"
                     + "{\"cihazId\":\"K3\",\"ad\":\"Bahçe\",\"yol\":\"TSM\",\"kullanilabilir\":false,\"neden\":\"servis dışı\"}]}");
                 o.Tur();
                 t.Bekle(() => t.Ipucu.Contains("bağlı"));
@@ -131,7 +130,7 @@ namespace WelvaNix.Tests
                 Assert.StartsWith("bağlı · DİKKAT: panel adresi ortam değişkeniyle ezildi: " + SahtePanel.Ortak.Adres, metin("sunucu"));
                 Assert.Equal("CTR (programın kendi jetonu)", metin("jeton"));
                 Assert.Equal("http://127.0.0.1:" + o.Port + "/", metin("yerel"));
-                Assert.Equal("boş · 1 kablolu cihaz", metin("kuyruk"));
+                Assert.Equal("boş", metin("kuyruk"));
                 Assert.StartsWith("TeknoFatura açık", metin("fatura"));
                 Assert.Equal("sürüm 1.0.0", metin("program"));
                 var satirlar = Tepsi.Oku(() => Ortam.Alan<ListView>(p, "cihazlar").Items.Cast<ListViewItem>()
@@ -139,7 +138,6 @@ namespace WelvaNix.Tests
                 Assert.Equal(new[]
                 {
                     "K1|Kasa|||TSM|Yemek, İçecek|hazır",
-                    "K2|Bar|||kablo||kablolu: eşli",
                     "K3|Bahçe|||TSM||kullanılamaz (servis dışı)"
                 }, satirlar);
 

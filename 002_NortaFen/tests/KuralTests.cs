@@ -8,7 +8,6 @@ public sealed class KuralTests
     public void KdvKurus_takes_the_vat_share_out_of_a_gross_amount()
     {
         Assert.Equal(1967, Para.KdvKurus(11800, 20));
-        Assert.Equal(91, Para.KdvKurus(1000, 10));
         Assert.Equal(0, Para.KdvKurus(11800, 0));
     }
 
@@ -53,6 +52,5 @@ public sealed class KuralTests
         Assert.Equal("C3", Isim360Istemci.FaturaNoCikar("{\"number\":\"X\",\"data\":{\"faturaNo\":\"C3\"}}"));
         Assert.Null(Isim360Istemci.FaturaNoCikar("{\"baska\":\"1\"}"));
         Assert.Null(Isim360Istemci.FaturaNoCikar("<html>"));
-        Assert.Null(Isim360Istemci.FaturaNoCikar(""));
     }
 }

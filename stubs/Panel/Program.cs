@@ -9,6 +9,9 @@
 //   POST /api/fis   takes and prints a receipt; one whose "cihazId" is not among "cihazlar": 422.
 //   POST /api/fatura passes the request to NortaFen's /gonder ("nortafen" address) and returns its
 //                  answer; an issued invoice spends one credit.
+//   "guncelleme": {"surum", "dosya"} offers that version in /api/ajan as {surum, adres}, and
+//   GET /indir/WelvaNix.exe serves the file "dosya". Never offer one to a WelvaNix running under Mono:
+//   there the running file is the Mono runtime itself.
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -32,9 +35,10 @@ while (true)
     string yol = b.Request.Url!.AbsolutePath;
     string govde = new StreamReader(b.Request.InputStream, Encoding.UTF8).ReadToEnd();
     (int durum, JsonNode yanit) = await Isle(b.Request, yol, govde, Oku());
-    string metin = yanit.ToJsonString();
     Console.WriteLine($"[panel] {b.Request.HttpMethod} {yol} {b.Request.Headers["X-Program"]}@{b.Request.Headers["X-Makine"]} -> {durum}");
-    byte[] veri = Encoding.UTF8.GetBytes(metin);
+    byte[] veri = yol == "/indir/WelvaNix.exe" && durum == 200
+        ? File.ReadAllBytes((string)Oku()["guncelleme"]!["dosya"]!)
+        : Encoding.UTF8.GetBytes(yanit.ToJsonString());
     b.Response.StatusCode = durum;
     b.Response.ContentType = "application/json; charset=utf-8";
     b.Response.ContentLength64 = veri.Length;
@@ -53,6 +57,8 @@ async Task<(int, JsonNode)> Isle(HttpListenerRequest istek, string yol, string g
     if (onay != "onayli") return (403, new JsonObject { ["kod"] = onay });
 
     if (istek.HttpMethod == "GET" && yol == "/api/ajan") return (200, Ajan(ayar));
+    if (istek.HttpMethod == "GET" && yol == "/indir/WelvaNix.exe" && ayar["guncelleme"] is JsonObject)
+        return (200, new JsonObject());
     if (istek.HttpMethod != "POST") return (404, new JsonObject { ["kod"] = "bilinmeyen-uc" });
     if (yol == "/api/komut")
     {
@@ -92,6 +98,8 @@ JsonNode Ajan(JsonNode ayar)
     cevap["cihazlar"] = ayar["cihazlar"]!.DeepClone();
     cevap["lisans"] = Lisans((string?)ayar["lisansBitis"]);
     cevap["kontor"] = Kontor((int?)ayar["kontor"] - harcanan);
+    if (ayar["guncelleme"] is JsonObject g)
+        cevap["guncelleme"] = new JsonObject { ["surum"] = (string?)g["surum"], ["adres"] = "/indir/WelvaNix.exe" };
     return cevap;
 }
 
