@@ -42,7 +42,11 @@ welvanix() {
     sleep 1
     arka trayer trayer --edge bottom --align right --widthtype pixel --width 120 --height 32
   fi
-  arka welvanix env WELVANIX_PANEL="${WELVANIX_PANEL:-http://127.0.0.1:8650}" mono 001_WelvaNix/bin/Debug/net48/WelvaNix.exe
+  # WelvaNix runs through a copy of the Mono runtime: under Mono the running file (what an install or a
+  # self-update touches) is the runtime, so it must never be the system's own.
+  cp -f "$(readlink -f "$(command -v mono)")" "$kayit/mono.yeni" && mv -f "$kayit/mono.yeni" "$kayit/mono"
+  arka welvanix env WELVANIX_PANEL="${WELVANIX_PANEL:-http://127.0.0.1:8650}" LD_LIBRARY_PATH="$PWD/001_WelvaNix/bin/Debug/net48" \
+    "$kayit/mono" 001_WelvaNix/bin/Debug/net48/WelvaNix.exe
   echo "WelvaNix started on DISPLAY=$DISPLAY; logs in $kayit"
 }
 
