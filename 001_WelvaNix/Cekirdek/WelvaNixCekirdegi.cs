@@ -106,6 +106,9 @@ namespace WelvaNix.Cekirdek
             var jetonlar = new List<JetonDurumu>();
             foreach (var p in Programlar)
                 jetonlar.Add(new JetonDurumu { Program = p, Var = JetonOku(p) != null });
+            // Klasörler kilit dışında sayılır: disk işi panel döngüsünü ve yerel adresi bekletmesin.
+            int bekleyenKomut = Say("kuyruk"), bozukKomut = Say("kuyruk", "bozuk"), bekleyenFis = Say("fis"),
+                gonderilemeyenFis = Say("fis", "gonderilemedi"), belirsizFis = Say("fis", "belirsiz"), bekleyenFatura = Say("fatura");
             lock (kilit)
             {
                 GunuDenetle();
@@ -116,12 +119,12 @@ namespace WelvaNix.Cekirdek
                     EzikPanelAdresi = ezikPanel, SertifikaUyarisi = sertifikaUyarisi, Jetonlar = jetonlar,
                     YerelAdres = YerelAdres, YerelHata = YerelHata,
                     Cihazlar = new List<JObject>(cihazlar), KabloluCihaz = kabloluCihaz,
-                    BekleyenKomut = Say("kuyruk"), BozukKomut = Say("kuyruk", "bozuk"),
-                    BekleyenFis = Say("fis"), GonderilemeyenFis = Say("fis", "gonderilemedi"), BelirsizFis = Say("fis", "belirsiz"),
+                    BekleyenKomut = bekleyenKomut, BozukKomut = bozukKomut,
+                    BekleyenFis = bekleyenFis, GonderilemeyenFis = gonderilemeyenFis, BelirsizFis = belirsizFis,
                     Fatura = new FaturaOzeti
                     {
                         Bugun = bugunFatura, Reddedilen = bugunReddedilen, SonZaman = sonFaturaZamani,
-                        SonDurum = sonFaturaDurumu, Bekleyen = Say("fatura")
+                        SonDurum = sonFaturaDurumu, Bekleyen = bekleyenFatura
                     },
                     Guncelleme = guncelleme
                 };
@@ -500,14 +503,15 @@ namespace WelvaNix.Cekirdek
                 {
                     File.Delete(dosya);
                     string no = (string)sonuc["faturaNo"];
+                    string kesildi = "kesildi" + (string.IsNullOrEmpty(no) ? "" : ": " + no);
                     lock (kilit)
                     {
                         GunuDenetle();
                         bugunFatura++;
                         sonFaturaZamani = a.Zaman.Simdi;
-                        sonFaturaDurumu = "kesildi" + (string.IsNullOrEmpty(no) ? "" : ": " + no);
+                        sonFaturaDurumu = kesildi;
                     }
-                    Gunluk.Yaz("fatura", "fatura kesildi" + (string.IsNullOrEmpty(no) ? "" : ": " + no));
+                    Gunluk.Yaz("fatura", "fatura " + kesildi);
                 }
                 else if ((bool?)sonuc["yenidenDenenebilir"] != true)
                 {
