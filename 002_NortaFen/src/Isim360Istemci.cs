@@ -110,6 +110,13 @@ public sealed class Isim360Istemci
         var yuk = Yuk.EArsiv(istek);
         // Registered buyers go to the e-invoice outbox. Everyone else gets an e-archive document.
         string uc = BelgeTuruSec(durum) == "efatura" ? "/v2/outboxinvoice" : "/v2/earchive/create";
+        if (uc == "/v2/outboxinvoice")
+        {
+            // e-Fatura: temel fatura profili (0); e-arşiv ayarları gitmez.
+            yuk["generalInfoModel"]!["invoiceProfileType"] = 0;
+            yuk.Remove("archiveInfoModel");
+            yuk.Remove("eArsivInfo");
+        }
         using var mesaj = new HttpRequestMessage(HttpMethod.Post, _taban + uc)
         {
             Content = new StringContent(yuk.ToJsonString(), Encoding.UTF8, "application/json")
@@ -149,21 +156,21 @@ public sealed class Isim360Istemci
 
     /// <summary>
     /// Yanıtın üst düzeyinde ya da "data" altında ara: invoiceNumber, documentNumber, faturaNo, number.
-    /// Hiçbiri yoksa ya da gövde JSON değilse null.
+    /// Numara metin ya da sayı olabilir. Hiçbiri yoksa ya da gövde JSON nesnesi değilse null.
     /// </summary>
     internal static string? FaturaNoCikar(string govde)
     {
         if (string.IsNullOrWhiteSpace(govde)) return null;
         try
         {
-            var kok = JsonNode.Parse(govde);
+            var kok = JsonNode.Parse(govde) as JsonObject;
             if (kok == null) return null;
             foreach (var alan in new[] { "invoiceNumber", "documentNumber", "faturaNo", "number" })
             {
                 // For each field name, the top level is tried before "data". So an earlier name
                 // under "data" wins over a later name at the top level.
-                var deger = kok[alan] ?? kok["data"]?[alan];
-                string? ad = deger?.GetValue<string>();
+                var deger = kok[alan] ?? (kok["data"] as JsonObject)?[alan];
+                string? ad = (deger as JsonValue)?.ToString();
                 if (!string.IsNullOrWhiteSpace(ad)) return ad;
             }
         }

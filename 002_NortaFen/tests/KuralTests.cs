@@ -52,5 +52,7 @@ public sealed class KuralTests
         Assert.Equal("C3", Isim360Istemci.FaturaNoCikar("{\"number\":\"X\",\"data\":{\"faturaNo\":\"C3\"}}"));
         Assert.Null(Isim360Istemci.FaturaNoCikar("{\"baska\":\"1\"}"));
         Assert.Null(Isim360Istemci.FaturaNoCikar("<html>"));
+        Assert.Equal("42", Isim360Istemci.FaturaNoCikar("{\"invoiceNumber\":42}"));
+        Assert.Null(Isim360Istemci.FaturaNoCikar("[{\"invoiceNumber\":\"A1\"}]"));
     }
 }

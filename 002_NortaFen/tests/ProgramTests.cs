@@ -82,6 +82,9 @@ public sealed class ProgramTests
         var (_, sonuc) = await Gonder(Istek("1234567890", "e-2"));
         Assert.True((bool)sonuc["ok"]!);
         Assert.Equal(new[] { "GET /v1/gibuser/getuser", "POST /v2/outboxinvoice" }, _s.Saglayici.Istekler);
+        var yuk = JsonNode.Parse(_s.Saglayici.Yuk)!;
+        Assert.Equal(0, (int)yuk["generalInfoModel"]!["invoiceProfileType"]!);
+        Assert.Null(yuk["eArsivInfo"]);
     }
 
     [Fact]

@@ -14,6 +14,7 @@ public sealed class SahteSaglayici : IDisposable
     public int GonderDurumu { get; set; } = 200;
     public string GonderGovdesi { get; set; } = "{\"invoiceNumber\":\"WLV2026000000001\"}";
     public string Adres { get; }
+    public string Yuk { get; private set; } = "";
 
     public SahteSaglayici()
     {
@@ -41,6 +42,7 @@ public sealed class SahteSaglayici : IDisposable
             catch (Exception) { return; }
             string yol = b.Request.Url!.AbsolutePath;
             lock (Istekler) Istekler.Add(b.Request.HttpMethod + " " + yol);
+            Yuk = new StreamReader(b.Request.InputStream).ReadToEnd();
             int durum; string govde = "{}";
             if (b.Request.Headers["x-api-key"] != "anahtar") durum = 401;
             else if (yol == "/v1/gibuser/getuser")

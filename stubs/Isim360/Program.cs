@@ -1,7 +1,7 @@
 // STAND-IN for the İşim360 e-document provider, which can't be had here. It answers NortaFen's calls
 // on 127.0.0.1 with real checks: the x-api-key header (401), the buyer lookup from its list of
-// registered ids (200 / 404), and the e-invoice / e-archive payload (400), a repeated ettn (409),
-// an invoice number from a running count. Port, key, registered ids and number prefix come from
+// registered ids (200 / 404), and the e-invoice / e-archive payload and profile (400), a repeated
+// ettn (409), an invoice number from a running count. Port, key, registered ids and number prefix come from
 // isim360.json beside it (or the file named as the first argument).
 using System.Net;
 using System.Text;
@@ -58,6 +58,9 @@ while (true)
     if (string.IsNullOrWhiteSpace(alici)) return (400, "{\"message\":\"receiver missing\"}");
     if (yuk!["invoiceLines"] is not JsonArray satirlar || satirlar.Count == 0)
         return (400, "{\"message\":\"invoice has no lines\"}");
+    // The e-archive profile (4) belongs to the e-archive endpoint alone.
+    if (((int?)yuk["generalInfoModel"]?["invoiceProfileType"] == 4) != (yol == "/v2/earchive/create"))
+        return (400, "{\"message\":\"invoice profile does not fit the endpoint\"}");
     // e-invoices go only to registered buyers.
     if (yol == "/v2/outboxinvoice" && !kayitli.Contains(alici))
         return (400, "{\"message\":\"receiver is not an e-invoice user\"}");
