@@ -330,7 +330,9 @@ namespace WelvaNix
                     // Aynı oturumdaki diğer örnekler.
                     if (s.Id != benim.Id && s.SessionId == benim.SessionId)
                     { try { s.Kill(); s.WaitForExit(5000); } catch (Exception) { } }
+                    s.Dispose();
                 }
+                benim.Dispose();
                 return KilitBekle(m, TimeSpan.FromSeconds(5));
             }
         }
