@@ -1,8 +1,8 @@
 // STAND-IN for the İşim360 e-document provider, which can't be had here. It answers NortaFen's calls
 // on 127.0.0.1 with real checks: the x-api-key header (401), the buyer lookup from its list of
 // registered ids (200 / 404), and the e-invoice / e-archive payload and profile (400), a repeated
-// ettn (409), an invoice number from a running count. Port, key, registered ids and number prefix come from
-// isim360.json beside it (or the file named as the first argument).
+// ettn (409), an invoice number from a running count. Port, key, registered ids and number prefix
+// come from isim360.json beside it (or the file named as the first argument).
 using System.Net;
 using System.Text;
 using System.Text.Json;
