@@ -115,7 +115,7 @@ namespace WelvaNix
             string komut = args.Length > 0 ? Arguman(args[0]) : "";
             bool sessiz = Array.Exists(args, a => Arguman(a) == "/sessiz");
 
-            if (komut == "/yonetici-hazirla")
+            if (komut == WindowsOrtami.YoneticiArgumani)
                 return WindowsOrtami.YoneticiHazirla(args);
             if (komut == "/kur") return Kur(sessiz);
             if (komut == "/kaldir") return Kaldir(sessiz);

@@ -64,17 +64,17 @@ namespace WelvaNix
             simge.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) Goster(); };
 
             // İki ayrı olay hattı: biri durum penceresini gösterir, öteki tepsiyi kapatır.
-            gosterOlayi = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\WelvaNix.Goster");
+            gosterOlayi = new EventWaitHandle(false, EventResetMode.AutoReset, Program.GosterOlayi);
             // The callback runs on a pool thread, so it posts back to the UI context captured in
             // the constructor; that context must exist, so the object has to be built on the UI
             // thread.
             gosterBekleyici = ThreadPool.RegisterWaitForSingleObject(gosterOlayi,
-                (d, zamanasimi) => arayuz.Post(_ => Goster(), null), null, -1, false);
-            kapatOlayi = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\WelvaNix.Kapat");
+                (d, zamanasimi) => arayuz.Post(_ => Goster(), null), null, Timeout.Infinite, false);
+            kapatOlayi = new EventWaitHandle(false, EventResetMode.AutoReset, Program.KapatOlayi);
             // Registered with executeOnlyOnce true: the first close signal is the only one acted
             // on, while the show handle stays armed for every signal.
             kapatBekleyici = ThreadPool.RegisterWaitForSingleObject(kapatOlayi,
-                (d, zamanasimi) => arayuz.Post(_ => Cikis("kapatma olayı (kurulum / kaldırma / güncelleme)"), null), null, -1, true);
+                (d, zamanasimi) => arayuz.Post(_ => Cikis("kapatma olayı (kurulum / kaldırma / güncelleme)"), null), null, Timeout.Infinite, true);
 
             // Giriş ekranı açıkken zaten kurulmuş olabilir.
             baslama = basladi ? Task.FromResult(true) : Task.Run(() => cekirdek.Baslat());
@@ -305,7 +305,7 @@ namespace WelvaNix
             Mutex m;
             // No mutex means no running copy, which counts as already closed; an access failure
             // means the copy cannot be checked, so it reports failure.
-            try { m = Mutex.OpenExisting("Local\\WelvaNix"); }
+            try { m = Mutex.OpenExisting(Program.MutexAdi); }
             catch (WaitHandleCannotBeOpenedException) { return true; }
             catch (UnauthorizedAccessException) { return false; }
 
@@ -314,7 +314,7 @@ namespace WelvaNix
                 // Önce nazik: tepsi çıkar, kilidi bırakır.
                 try
                 {
-                    using (var k = EventWaitHandle.OpenExisting("Local\\WelvaNix.Kapat"))
+                    using (var k = EventWaitHandle.OpenExisting(Program.KapatOlayi))
                         k.Set();
                 }
                 catch (WaitHandleCannotBeOpenedException) { } catch (UnauthorizedAccessException) { }
@@ -496,7 +496,7 @@ namespace WelvaNix
         {
             // Signals the running tray to exit; if no tray is listening, the current process exits
             // directly.
-            try { using (var k = EventWaitHandle.OpenExisting("Local\\WelvaNix.Kapat")) k.Set(); }
+            try { using (var k = EventWaitHandle.OpenExisting(Program.KapatOlayi)) k.Set(); }
             catch (WaitHandleCannotBeOpenedException) { Environment.Exit(0); }
         }
     }
