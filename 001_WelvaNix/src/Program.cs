@@ -267,15 +267,15 @@ namespace WelvaNix
             AppDomain.CurrentDomain.UnhandledException += (s, e) =>
                 cekirdek.Gunluk.Yaz("program", "beklenmeyen hata: " + (e.ExceptionObject is Exception ee ? ee.GetType().Name + ": " + ee.Message : "?"), true);
 
-            bool geriKapansin = false;
+            bool basladi = false;
             if (guncellendi)
             {
                 // Yeni sürüm: yerel adresi açabiliyor mu?
-                try { cekirdek.Baslat(); geriKapansin = true; }
+                try { cekirdek.Baslat(); basladi = true; }
                 catch (Exception e) { cekirdek.Gunluk.Yaz("guncelleme", "yeni sürüm başlatılamadı: " + e.GetType().Name + ": " + e.Message, true); }
                 // The update counts as good only if Baslat did not throw and the local endpoint
                 // actually opened.
-                if (!geriKapansin || !cekirdek.YerelAcik)
+                if (!basladi || !cekirdek.YerelAcik)
                 {   // açamadı: kapan, eski sürüme dön
                     cekirdek.Gunluk.Yaz("guncelleme", "WelvaNix " + Surum.Metin + " yerel adresi açamadı; eski sürüme dönülüyor (bu sürüm 24 saat atlanır)", true);
                     // The core is disposed before rollback to free the local port for the old
@@ -297,7 +297,7 @@ namespace WelvaNix
             SystemEvents.SessionEnding += oturum;
             try
             {
-                using (var uyg = new TepsiUygulamasi(cekirdek, geriKapansin))
+                using (var uyg = new TepsiUygulamasi(cekirdek, basladi))
                 {
                     Application.Run(uyg);
                     // Kapaniyor is false when the loop ended without the app's own shutdown, which
