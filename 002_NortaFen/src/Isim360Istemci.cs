@@ -170,8 +170,8 @@ public sealed class Isim360Istemci
                 // For each field name, the top level is tried before "data". So an earlier name
                 // under "data" wins over a later name at the top level.
                 var deger = kok[alan] ?? (kok["data"] as JsonObject)?[alan];
-                string? ad = (deger as JsonValue)?.ToString();
-                if (!string.IsNullOrWhiteSpace(ad)) return ad;
+                string? numara = (deger as JsonValue)?.ToString();
+                if (!string.IsNullOrWhiteSpace(numara)) return numara;
             }
         }
         catch (System.Text.Json.JsonException)
