@@ -12,11 +12,10 @@ public static class Para
     {
         // A zero or negative rate means there is no VAT share.
         if (kdvOrani <= 0) return 0;
-        decimal t = tutarKurus;
         // Example: 11800 kuruş at 20% gives 11800/1.2 = 9833.33 net, so the VAT is 1966.67, which
         // rounds to 1967.
-        decimal kdv = t / (1m + kdvOrani / 100m);
-        return (long)decimal.Round(t - kdv, MidpointRounding.AwayFromZero);
+        decimal kdv = tutarKurus / (1m + kdvOrani / 100m);
+        return (long)decimal.Round(tutarKurus - kdv, MidpointRounding.AwayFromZero);
     }
 
     /// <summary>
@@ -41,11 +40,11 @@ public static class Para
         }
         long fark = indirimKurus - toplanan;
         if (fark == 0) return payi;
-        int en = 0;
+        int enBuyuk = 0;
         // The remainder goes to the largest line. On a tie, the first one wins. Example:
         // [100,200,300] with 100 off gives 16+33+50 = 99, so the last line gets 51.
-        for (int i = 1; i < n; i++) if (kalemTutarlari[i] > kalemTutarlari[en]) en = i;
-        payi[en] += fark;
+        for (int i = 1; i < n; i++) if (kalemTutarlari[i] > kalemTutarlari[enBuyuk]) enBuyuk = i;
+        payi[enBuyuk] += fark;
         return payi;
     }
 }

@@ -230,8 +230,8 @@ public static class Yuk
         }
 
         // Only a non-empty surname counts; null and "" both leave receiverPersonSurName empty.
-        bool tacirVarMi = istek.Alici.Soyad is { Length: > 0 };
-        System.Text.Json.Nodes.JsonObject iskelet = new()
+        bool soyadVarMi = istek.Alici.Soyad is { Length: > 0 };
+        return new System.Text.Json.Nodes.JsonObject
         {
             ["recordType"] = 0,
             ["status"] = 20,
@@ -253,7 +253,7 @@ public static class Yuk
             {
                 ["identificationNumber"] = istek.Alici.KimlikNo,
                 ["name"] = istek.Alici.Unvan,
-                ["receiverPersonSurName"] = tacirVarMi ? istek.Alici.Soyad! : "",
+                ["receiverPersonSurName"] = soyadVarMi ? istek.Alici.Soyad! : "",
                 ["receiverEmail"] = istek.Alici.Eposta,
                 ["receiverPhoneNumber"] = istek.Alici.Telefon ?? "",
                 ["receiverTaxOffice"] = istek.Alici.VergiDairesi ?? "",
@@ -278,6 +278,5 @@ public static class Yuk
                 ["eMailAddress"] = istek.Alici.Eposta ?? "",
             },
         };
-        return iskelet;
     }
 }
