@@ -109,8 +109,9 @@ public sealed class Isim360Istemci
 
         var yuk = Yuk.EArsiv(istek);
         // Registered buyers go to the e-invoice outbox. Everyone else gets an e-archive document.
-        string uc = BelgeTuruSec(durum) == "efatura" ? "/v2/outboxinvoice" : "/v2/earchive/create";
-        if (uc == "/v2/outboxinvoice")
+        bool efatura = BelgeTuruSec(durum) == "efatura";
+        string uc = efatura ? "/v2/outboxinvoice" : "/v2/earchive/create";
+        if (efatura)
         {
             // e-Fatura: temel fatura profili (0); e-arşiv ayarları gitmez.
             yuk["generalInfoModel"]!["invoiceProfileType"] = 0;
